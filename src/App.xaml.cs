@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace QuabeZo
+{
+    public partial class App : Application
+    {
+    }
+}
