@@ -1774,7 +1774,7 @@ public partial class MainWindow : Window
             }
             if (onlyReg && !c.CanRegister) return false;
             if (onlyAvail && c.Remaining <= 0) return false;
-            if (catTag == "general" && c.Category != CourseCategory.General) return false;
+            if (catTag == "general" && c.Category != CourseCategory.GeneralKnowledge) return false;
             if (catTag == "major" && c.Category != CourseCategory.MajorCore) return false;
             if (catTag == "internship" && c.Category != CourseCategory.InternshipProject) return false;
             if (catTag == "class_only" && !c.IsClassSpecific) return false;
