@@ -2088,6 +2088,46 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Redraws everything that depends on the sections, the filters and the draft: the course list
+    /// grouped by subject or by lecturer, the counters, both chip panels, the week combo and, while
+    /// it is showing, the timetable. Every change of data, filter or selection ends here.
+    /// </summary>
+    private void RenderHub()
+    {
+        var selected = GetSelectedCourses();
+        var filtered = GetFilteredCourses();
+        var groupMode = (CboGroupBy.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "subject";
+
+        // Groups keep the filtered (sorted) order of their first section and of the cards inside.
+        CourseListPanel.Children.Clear();
+        var groups = groupMode == "lecturer"
+            ? filtered.GroupBy(GetPrimaryLecturer, StringComparer.OrdinalIgnoreCase)
+            : filtered.GroupBy(c => c.Code, StringComparer.OrdinalIgnoreCase);
+        foreach (var g in groups)
+        {
+            var first = g.First();
+            CourseListPanel.Children.Add(groupMode == "lecturer"
+                ? BuildSectionHeader(g.Key, $"{g.Count()} lớp")
+                : BuildSectionHeader(first.ShortName, $"{first.Code} · {g.Count()} lớp", first.Code));
+            foreach (var c in g) CourseListPanel.Children.Add(BuildCourseCard(c, selected, groupMode));
+        }
+        TxtCourseCount.Text = $"Đang hiện {filtered.Count}/{_courses.Count} lớp";
+
+        TxtSelectedCount.Text = selected.Count.ToString();
+        TxtDockTitle.Text = $"lớp trong TKB nháp · {selected.Sum(c => c.Credits):0.#} tín chỉ";
+
+        var conflictPairs = ConflictService.CountSelectedConflictPairs(selected);
+        TxtConflictStatus.Text = conflictPairs == 0 ? "✓ Không trùng lịch" : $"⚠ {conflictPairs} cặp lớp trùng lịch";
+        TxtConflictStatus.Foreground = BrushFromHex(conflictPairs == 0 ? "#4ADE80" : "#F87171");
+
+        RenderSelectedChips(selected);
+        RenderWantedChips();
+        // The week combo is rebuilt before the timetable reads its selected week.
+        UpdatePeriodDropdown(selected);
+        if (ViewTimetable.Visibility == Visibility.Visible) RenderTimetable();
+    }
+
+    /// <summary>
     /// Rebuilds the timetable grid from the selected sections. Header row 0 and the hour column 0
     /// come first, then one canvas per day in columns 1–7.
     /// </summary>
