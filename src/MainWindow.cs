@@ -1671,6 +1671,11 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// The "Đặt lại bộ lọc" button above the course list.
+    /// </summary>
+    private void BtnResetFilters_Click(object sender, RoutedEventArgs e) => ResetAllFilters();
+
+    /// <summary>
     /// Pins are cleared with the selection, and the stale plan list is hidden.
     /// </summary>
     private void BtnClearDraft_Click(object sender, RoutedEventArgs e)
