@@ -466,6 +466,7 @@ public partial class MainWindow : Window
                 _isScanningCtdt = false;
                 PortalWebView.CoreWebView2.Navigate(PortalUrl); // Quay lại cổng
                 SwitchView("courses");
+                ChkHideCompleted.IsChecked = true; // Tự ẩn các môn đã học
                 RenderHub();
                 TxtStatus.Text = $"🎓 Đã quét xong CTĐT ({totalRows} môn): lưu {_completedCodes.Count} môn đã học & {_requiredCodes.Count} môn bắt buộc! Đang tự ẩn các môn đã học.";
                 break;
