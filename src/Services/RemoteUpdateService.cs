@@ -45,7 +45,8 @@ public static class RemoteUpdateService
             var json = await Http.GetStringAsync($"{manifestUrl}{bust}t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}");
             var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
             var info = JsonSerializer.Deserialize<RemoteUpdateInfo>(json, opts);
-            if (info == null || string.IsNullOrWhiteSpace(info.Version) || string.IsNullOrWhiteSpace(info.UpdateUrl))
+            if (info == null || string.IsNullOrWhiteSpace(info.Version) || string.IsNullOrWhiteSpace(info.UpdateUrl)
+                || !info.UpdateUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 return null;
 
             if (Version.TryParse(info.Version.TrimStart('v', 'V'), out var remote) &&

@@ -132,7 +132,8 @@ public class RemoteUpdateServiceTests : IClassFixture<LocalHttpsServer>, IDispos
     [InlineData("""{ "version": "7.0.9", "updateUrl": "https://localhost/u.zip" }""")]
     [InlineData("""{ "updateUrl": "https://localhost/u.zip" }""")]
     [InlineData("""{ "version": "8.0.0" }""")]
-    public async Task SameOrOlderVersion_OrIncompleteManifest_GivesNull(string json) =>
+    [InlineData("""{ "version": "8.0.0", "updateUrl": "http://localhost/u.zip" }""")]
+    public async Task SameOrOlderVersion_OrIncompleteOrPlainHttpManifest_GivesNull(string json) =>
         Assert.Null(await CheckWithManifest(json));
 
     [Fact]
