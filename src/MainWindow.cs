@@ -1162,7 +1162,7 @@ public partial class MainWindow : Window
                     var expandRaw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(@"(() => {
   const norm = s => String(s || '').trim().toLowerCase();
   // Find the pagination container near ""Số dòng:"" so we never click unrelated ""Tất cả"" elements
-  const labels = Array.from(document.querySelectorAll('span, div, p')).filter(el => norm(el.innerText || el.textContent).includes('số dòng'));
+  const labels = Array.from(document.querySelectorAll('span, div, p')).filter(el => norm(el.innerText || el.textContent).includes('số dòng')).filter((el, _, all) => !all.some(o => o !== el && el.contains(o)));
   const scope = labels.length > 0 ? (labels[0].parentElement?.parentElement || document) : document;
   const btns = Array.from(scope.querySelectorAll('button, [role=""button""]'));
   const allBtn = btns.find(b => norm(b.innerText || b.textContent) === 'tất cả');
@@ -1382,7 +1382,7 @@ public partial class MainWindow : Window
                 var expandRaw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(@"(() => {
   const norm = s => String(s || '').trim().toLowerCase();
   // Find the pagination container near ""Số dòng:"" so we never click unrelated ""Tất cả"" elements
-  const labels = Array.from(document.querySelectorAll('span, div, p')).filter(el => norm(el.innerText || el.textContent).includes('số dòng'));
+  const labels = Array.from(document.querySelectorAll('span, div, p')).filter(el => norm(el.innerText || el.textContent).includes('số dòng')).filter((el, _, all) => !all.some(o => o !== el && el.contains(o)));
   const scope = labels.length > 0 ? (labels[0].parentElement?.parentElement || document) : document;
   const btns = Array.from(scope.querySelectorAll('button, [role=""button""]'));
   const allBtn = btns.find(b => norm(b.innerText || b.textContent) === 'tất cả');

@@ -166,7 +166,7 @@ public static class WebViewBridge
 """;
 
     /// <summary>
-    /// Limits the search to the grandparent of the first element whose text contains "số dòng", or
+    /// Limits the search to the grandparent of the first innermost element containing "số dòng", or
     /// to the whole document when no such element exists. The button counts as already active when
     /// it is marked filled or active, or when its computed background matches the listed rgb
     /// prefixes. In that case it is not clicked again, which keeps a second click from toggling it
@@ -176,7 +176,7 @@ public static class WebViewBridge
 (() => {
   const norm = s => String(s || '').trim().toLowerCase();
   // Find the pagination container near "Số dòng:" so we never click unrelated "Tất cả" elements
-  const labels = Array.from(document.querySelectorAll('span, div, p')).filter(el => norm(el.innerText || el.textContent).includes('số dòng'));
+  const labels = Array.from(document.querySelectorAll('span, div, p')).filter(el => norm(el.innerText || el.textContent).includes('số dòng')).filter((el, _, all) => !all.some(o => o !== el && el.contains(o)));
   const scope = labels.length > 0 ? (labels[0].parentElement?.parentElement || document) : document;
   const btns = Array.from(scope.querySelectorAll('button, [role="button"]'));
   const allBtn = btns.find(b => norm(b.innerText || b.textContent) === 'tất cả');

@@ -1,6 +1,6 @@
 /*
- * WebViewBridge's script builders, and the rules of Models/CourseModels.cs that the cards, the
- * filters and the plan combo read.
+ * WebViewBridge's script builders and its show-all script, and the rules of Models/CourseModels.cs
+ * that the cards, the filters and the plan combo read.
  */
 using System.Globalization;
 using System.Text.Json;
@@ -38,6 +38,38 @@ public class WebViewBridgeTests
 
         Assert.Contains("const key = txt(1) + '||' + (txt(3) || ('N' + (rowIndex + 1))) + '||' + (txt(4) || '-');", script);
         Assert.Equal("ABC123||02||-", new CourseSection { Code = "ABC123", Group = "02" }.Key);
+    }
+
+    /// <summary>
+    /// A page of plain objects with just the DOM members the script reads: a filter bar with its
+    /// own "Tất cả" button, then the pager, whose "Số dòng:" label sits inside wrapper divs.
+    /// </summary>
+    private const string PagerPage = """
+var descendants = e => e.kids.filter(k => typeof k !== 'string').flatMap(k => [k, ...descendants(k)]);
+var el = (tag, ...kids) => {
+  const e = { tag, kids, parentElement: null, clicked: false, getAttribute: () => null };
+  e.click = () => { e.clicked = true; };
+  e.contains = o => { for (let p = o; p; p = p.parentElement) if (p === e) return true; return false; };
+  e.querySelectorAll = sel => descendants(e).filter(d => sel.split(',').some(s => s.trim() === d.tag));
+  Object.defineProperty(e, 'innerText', { get: () => kids.map(k => typeof k === 'string' ? k : k.innerText).join(' ') });
+  kids.forEach(k => { if (typeof k !== 'string') k.parentElement = e; });
+  return e;
+};
+var filterAll = el('button', 'Tất cả');
+var pagerAll = el('button', 'Tất cả');
+var document = el('html', el('body', el('div',
+  el('div', el('span', 'Học kỳ'), filterAll),
+  el('div', el('div', el('span', 'Số dòng:'), el('div', el('button', '50'), pagerAll))))));
+var window = { getComputedStyle: () => ({ backgroundColor: '' }) };
+""";
+
+    [Fact]
+    public void ShowAllRowsScript_ClicksThePagerButton()
+    {
+        var engine = new Jint.Engine().Execute(PagerPage);
+
+        Assert.Equal("CLICKED_ALL", engine.Evaluate(WebViewBridge.ClickShowAllRowsScript).ToString());
+        Assert.Equal("true,false", engine.Evaluate("[pagerAll.clicked, filterAll.clicked].join()").ToString());
     }
 }
 
