@@ -365,7 +365,11 @@ public partial class MainWindow : Window
         TxtStepTitle.Text = "Quét môn đã học (dkmh.privavel.edu.vn)";
         TxtStepDesc.Text = "Đăng nhập (nếu cần) — Hub sẽ tự động đọc cột 'Đã học' & 'Môn bắt buộc' rồi lưu lại.";
 
-        if (PortalWebView.CoreWebView2 == null) return;
+        if (PortalWebView.CoreWebView2 == null)
+        {
+            _isScanningCtdt = false;
+            return;
+        }
 
         PortalWebView.CoreWebView2.Navigate(CtdtUrl);
         TxtStatus.Text = "Đang mở dkmh.privavel.edu.vn/#/ctdt để tự động quét các môn đã học...";
@@ -473,6 +477,8 @@ public partial class MainWindow : Window
             }
             catch { }
         }
+        // After a timeout, page loads are handled normally again.
+        _isScanningCtdt = false;
     }
 
     private void NavBtnCourses_Click(object sender, RoutedEventArgs e) => SwitchView("courses");
