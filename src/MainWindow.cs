@@ -1609,8 +1609,9 @@ public partial class MainWindow : Window
     /// </summary>
     private void SaveSlot(string slot)
     {
-        DraftStorageService.SaveSlot(slot, _selectedKeys);
-        TxtStatus.Text = $"Đã lưu {_selectedKeys.Count} lớp vào {slot}.";
+        TxtStatus.Text = DraftStorageService.SaveSlot(slot, _selectedKeys)
+            ? $"Đã lưu {_selectedKeys.Count} lớp vào {slot}."
+            : $"Không lưu được {slot}.";
     }
 
     private void LoadSlot(string slot)

@@ -26,7 +26,7 @@ public static class DraftStorageService
         }
     }
 
-    public static void SaveSlot(string slotName, IEnumerable<string> keys)
+    public static bool SaveSlot(string slotName, IEnumerable<string> keys)
     {
         try
         {
@@ -37,8 +37,9 @@ public static class DraftStorageService
             // Keys are deduplicated case-insensitively, keeping the first spelling.
             all[slotName] = keys.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             File.WriteAllText(FilePath, JsonSerializer.Serialize(all, new JsonSerializerOptions { WriteIndented = true }));
+            return true;
         }
-        catch { }
+        catch { return false; }
     }
 
     /// <summary>
