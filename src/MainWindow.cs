@@ -1696,8 +1696,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Clicking a selected section deselects and unpins it. Selecting a section first drops any
-    /// other section with the same code, so choosing section 2 of a subject replaces section 1.
+    /// Clicking a selected section deselects and unpins it. Selecting a section first drops and
+    /// unpins any other section with the same code, so choosing section 2 of a subject replaces
+    /// section 1.
     /// </summary>
     private void ToggleCourse(CourseSection course)
     {
@@ -1709,7 +1710,10 @@ public partial class MainWindow : Window
         else
         {
             foreach (var other in _courses.Where(x => x.Code.Equals(course.Code, StringComparison.OrdinalIgnoreCase)))
+            {
                 _selectedKeys.Remove(other.Key);
+                _pinnedKeys.Remove(other.Key);
+            }
             _selectedKeys.Add(course.Key);
         }
         RenderHub();
