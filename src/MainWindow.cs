@@ -229,13 +229,7 @@ public partial class MainWindow : Window
                     // first button or link whose text matches Google; its return value is not
                     // used.
                     await Task.Delay(600);
-                    await PortalWebView.CoreWebView2.ExecuteScriptAsync(@"(() => {
-  const btns = Array.from(document.querySelectorAll('button, a, [role=""button""]'));
-  const gBtn = btns.find(b => /đăng nhập bằng tài khoản google|google/i.test((b.innerText || b.textContent || '').trim()));
-  if (!gBtn) return 'NO_GOOGLE_BTN';
-  gBtn.click();
-  return 'CLICKED_GOOGLE';
-})();");
+                    await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.ClickGoogleSignInScript);
                 }
             }
             return;
@@ -393,51 +387,7 @@ public partial class MainWindow : Window
                 // cells and a code of four or more letters or digits. A cell counts as marked when
                 // its text is x, ✓ or v, mentions the done label, or holds a checked input, check
                 // icon or svg.
-                var resultRaw = SafeReadJsString(await PortalWebView.CoreWebView2.ExecuteScriptAsync(@"(() => {
-  const norm = s => String(s || '').normalize('NFD').replace(/[\u0300-\u036f]/g, '').replace(/đ/gi, 'd').toLowerCase().trim();
-  const tables = Array.from(document.querySelectorAll('table'));
-  let target = tables.find(t => {
-    const hdr = norm(t.querySelector('thead')?.innerText || t.innerText.slice(0, 300));
-    return hdr.includes('da hoc') && (hdr.includes('ma mh') || hdr.includes('ten mon'));
-  }) || tables[0];
-
-  if (!target) return JSON.stringify({ completed: [], required: [], totalRows: 0 });
-
-  const hdrs = Array.from(target.querySelectorAll('thead th, thead td')).map(h => norm(h.innerText || h.textContent));
-  let idxCode = 1, idxReq = 5, idxDone = 6;
-  if (hdrs.length >= 7) {
-    hdrs.forEach((h, i) => {
-      if (h.includes('ma mh') || h.includes('ma mon')) idxCode = i;
-      else if (h.includes('bat buoc')) idxReq = i;
-      else if (h.includes('da hoc')) idxDone = i;
-    });
-  }
-
-  const completed = [];
-  const required = [];
-  let totalRows = 0;
-
-  const isMarked = cell => {
-    if (!cell) return false;
-    const t = norm(cell.innerText || cell.textContent);
-    if (t === 'x' || t === '✓' || t === 'v' || t.includes('da hoc')) return true;
-    if (cell.querySelector('input:checked, i.fa-check, svg')) return true;
-    return false;
-  };
-
-  const rows = Array.from(target.querySelectorAll('tbody tr, tr'));
-  for (const r of rows) {
-    const cells = Array.from(r.querySelectorAll('td'));
-    if (cells.length < 7) continue;
-    const code = (cells[idxCode]?.innerText || cells[idxCode]?.textContent || '').trim();
-    if (!code || !/^[A-Z0-9]{4,}$/i.test(code)) continue;
-    totalRows++;
-    if (isMarked(cells[idxDone])) completed.push(code);
-    if (isMarked(cells[idxReq])) required.push(code);
-  }
-
-  return JSON.stringify({ completed, required, totalRows });
-})();"));
+                var resultRaw = SafeReadJsString(await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.ScrapeCtdtTableScript));
 
                 // Empty or non-object results mean the page or script is not ready yet, so polling
                 // continues.
@@ -778,23 +728,7 @@ public partial class MainWindow : Window
         // leaves the registration path. Otherwise it clicks the first button whose trimmed
         // lowercase text is one of two dismiss labels and reports DISMISSED_MODAL. Only one modal
         // is closed per call.
-        var raw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(@"(() => {
-  const bodyText = (document.body?.innerText || '').toLowerCase();
-  if (bodyText.includes('phiên đăng nhập đã hết hạn') || bodyText.includes('vui lòng đăng nhập lại') || !location.href.toLowerCase().includes('course-registration')) {
-    return 'SESSION_EXPIRED';
-  }
-  // Auto-dismiss PRIVAVEL ""Ngoài thời gian đăng ký"" modal (""Đã hiểu"" button)
-  const btns = Array.from(document.querySelectorAll('button'));
-  const okBtn = btns.find(b => {
-    const t = (b.innerText || b.textContent || '').trim().toLowerCase();
-    return t === 'đã hiểu' || t === 'đóng';
-  });
-  if (okBtn) {
-    okBtn.click();
-    return 'DISMISSED_MODAL';
-  }
-  return 'OK';
-})();");
+        var raw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.DismissPopupsAndCheckSessionScript);
 
         var status = SafeReadJsString(raw);
         DebugLogService.Log("SESSION", $"Check={status}", session.ElapsedMilliseconds);
@@ -824,14 +758,7 @@ public partial class MainWindow : Window
         if (PortalWebView.CoreWebView2 == null) return "NO_WEBVIEW";
         if (!await EnsureSessionAndDismissModalAsync()) return "SESSION_EXPIRED";
 
-        var open = SafeReadJsString(await PortalWebView.CoreWebView2.ExecuteScriptAsync(@"(() => {
-  const trigger = document.querySelector('input.mantine-Select-input, input[aria-haspopup=""listbox""], [role=""combobox""]');
-  if (!trigger) return 'NO_DROPDOWN';
-  trigger.focus();
-  trigger.click();
-  trigger.dispatchEvent(new MouseEvent('mousedown', { bubbles: true }));
-  return 'OPENED';
-})();"));
+        var open = SafeReadJsString(await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.OpenPortalDropdownScript));
         DebugLogService.Log("FILTER", $"OpenDropdown({keyword}) -> {open}");
         // Any opening status other than OPENED is passed straight back to the caller.
         if (open != "OPENED") return open;
@@ -964,21 +891,7 @@ public partial class MainWindow : Window
             await Task.Delay(350);
 
             // Đọc mã môn + tên môn từ các option, bỏ qua mục bắt đầu bằng '--'
-            var listRaw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(@"(() => {
-  const opts = Array.from(document.querySelectorAll('[role=""option""], .mantine-Select-option, [data-combobox-option=""true""]'));
-  const list = [];
-  for (const o of opts) {
-    const lines = (o.innerText || o.textContent || '').split('\n').map(s => s.trim()).filter(Boolean);
-    if (lines.length === 0) continue;
-    const name = lines[0];
-    const codeLine = lines.find(l => /mã:/i.test(l)) || '';
-    const code = codeLine.replace(/mã:\s*/i, '').trim();
-    if (name && !name.startsWith('--')) {
-      list.push({ code: code || name, name });
-    }
-  }
-  return JSON.stringify(list);
-})();");
+            var listRaw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.ScrapeSecondDropdownOptionsScript);
             // Each option's first line is the name. The line after the code label gives the code,
             // which falls back to the name. Placeholder items starting with "--" are skipped, and
             // an empty script result parses as an empty array.
@@ -1165,22 +1078,7 @@ public partial class MainWindow : Window
                     // The script limits its search to the container around the row-count label. It
                     // treats the button as already active when data-variant or data-active says
                     // so, or when its computed background matches a fixed colour pattern.
-                    var expandRaw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(@"(() => {
-  const norm = s => String(s || '').trim().toLowerCase();
-  // Find the pagination container near ""Số dòng:"" so we never click unrelated ""Tất cả"" elements
-  const labels = Array.from(document.querySelectorAll('span, div, p')).filter(el => norm(el.innerText || el.textContent).includes('số dòng')).filter((el, _, all) => !all.some(o => o !== el && el.contains(o)));
-  const scope = labels.length > 0 ? (labels[0].parentElement?.parentElement || document) : document;
-  const btns = Array.from(scope.querySelectorAll('button, [role=""button""]'));
-  const allBtn = btns.find(b => norm(b.innerText || b.textContent) === 'tất cả');
-  if (!allBtn) return 'NO_BTN';
-  const bg = window.getComputedStyle(allBtn).backgroundColor || '';
-  const isActive = allBtn.getAttribute('data-variant') === 'filled'
-    || allBtn.getAttribute('data-active') === 'true'
-    || /rgb\(\s*(34|28|37|51|59)/.test(bg); // blue active pill
-  if (isActive) return 'ALREADY_ALL';
-  allBtn.click();
-  return 'CLICKED_ALL';
-})();");
+                    var expandRaw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.ClickShowAllRowsScript);
                     if (SafeReadJsString(expandRaw) == "CLICKED_ALL")
                     {
                         for (int wait = 0; wait < 10; wait++)
@@ -1242,128 +1140,22 @@ public partial class MainWindow : Window
             return 0;
         }
 
-        // The script marks a table as open sections when its first header mentions a choose column
-        // or any header mentions remaining seats, and as registered when it mentions delete, fee
-        // or status. The last match of each wins, and the first table is the fallback. Open rows
-        // need nine cells: code, name, group (default N plus row number), practice group (default
-        // "-"), credits (comma read as dot), class, capacity, remaining (digits only, else 0) and
-        // schedule (falling back to the last cell).
-        const string scrapeScript = @"(() => {
-  const norm = s => String(s || '').normalize('NFD').replace(/[\u0300-\u036f]/g, '').replace(/đ/gi, 'd').toLowerCase().trim();
-  const tables = Array.from(document.querySelectorAll('table.mantine-Table-table, table'));
-
-  let openTable = null;
-  let regTable = null;
-
-  for (const tbl of tables) {
-    const hdrs = Array.from(tbl.querySelectorAll('thead th, thead td')).map(h => norm(h.innerText)).filter(Boolean);
-    const first = hdrs[0] || '';
-    if (first.includes('chon') || hdrs.some(h => h.includes('con lai'))) {
-      openTable = tbl;
-    } else if (first.includes('xoa') || hdrs.some(h => h.includes('hp tam tinh') || h.includes('trang thai'))) {
-      regTable = tbl;
-    }
-  }
-  if (!openTable && tables.length > 0) openTable = tables[0];
-
-  const courses = [];
-  if (openTable) {
-    const rows = Array.from(openTable.querySelectorAll('tbody tr'));
-    rows.forEach((row, rowIndex) => {
-      const cells = Array.from(row.querySelectorAll('td'));
-      if (cells.length < 9) return;
-      const txt = i => (cells[i] ? ((cells[i].innerText || cells[i].textContent || '').trim()) : '');
-      const code = txt(1);
-      const name = txt(2);
-      if (!code || !name) return;
-
-      const cb = row.querySelector('input.mantine-Checkbox-input, input[type=""checkbox""]');
-      const remRaw = txt(8);
-      const remaining = /^\d+$/.test(remRaw) ? parseInt(remRaw, 10) : 0;
-      const isDimmedRow = /dimRow/i.test(row.className || '');
-      const isDisabledOnPage = cb ? (!!cb.disabled || cb.getAttribute('aria-disabled') === 'true') : true;
-
-      let lockReason = '';
-      const readTooltipReason = (el) => {
-        let cur = el;
-        for (let depth = 0; cur && depth < 6; depth++) {
-          if (cur.title) return cur.title.trim();
-          const aria = cur.getAttribute && cur.getAttribute('aria-label');
-          if (aria && aria.length > 4) return aria.trim();
-          const fiberKey = Object.keys(cur).find(k => k.startsWith('__reactFiber'));
-          if (fiberKey) {
-            let f = cur[fiberKey];
-            for (let step = 0; f && step < 8; step++) {
-              const p = f.memoizedProps;
-              if (p && typeof p.label === 'string' && p.label.trim().length > 2) return p.label.trim();
-              f = f.return;
-            }
-          }
-          cur = cur.parentElement;
-        }
-        return '';
-      };
-      if (isDisabledOnPage || isDimmedRow) {
-        lockReason = readTooltipReason(cb || cells[0]) || 'Đang bị khóa / Ngoài giờ đăng ký';
-      } else if (remaining <= 0) {
-        lockReason = 'Đã hết chỗ';
-      }
-
-      courses.push({
-        rowIndex,
-        code,
-        name,
-        group: txt(3) || ('N' + (rowIndex + 1)),
-        prac: txt(4) || '-',
-        credits: parseFloat(txt(5).replace(',', '.')) || 0,
-        classCode: txt(6) || '',
-        capacity: parseInt(txt(7), 10) || 0,
-        remaining,
-        rawSchedule: txt(9) || txt(cells.length - 1),
-        isCheckedOnPage: cb ? !!cb.checked : false,
-        isDisabledOnPage,
-        isDimmedRow,
-        lockReason
-      });
-    });
-  }
-
-  const registered = [];
-  if (regTable) {
-    const rows = Array.from(regTable.querySelectorAll('tbody tr'));
-    rows.forEach(row => {
-      const cells = Array.from(row.querySelectorAll('td'));
-      if (cells.length < 9) return;
-      const txt = i => (cells[i] ? ((cells[i].innerText || cells[i].textContent || '').trim()) : '');
-      const code = txt(1);
-      if (!code) return;
-      registered.push({
-        code,
-        name: txt(2),
-        group: txt(3),
-        credits: parseFloat(txt(4).replace(',', '.')) || 0,
-        tuitionFee: txt(5),
-        status: txt(8)
-      });
-    });
-  }
-
-  const filterInput = document.querySelector('input.mantine-Select-input, input[readonly][aria-haspopup=""listbox""]');
-  const filterLabel = filterInput ? (filterInput.value || '').trim() : '';
-
-  return JSON.stringify({ filterLabel, courses, registered });
-})();";
-
         try
         {
             // An expired session returns 0 just like an empty table, so pollers keep waiting.
             if (!await EnsureSessionAndDismissModalAsync()) return 0;
 
+            // The script marks a table as open sections when its first header mentions a choose
+            // column or any header mentions remaining seats, and as registered when it mentions
+            // delete, fee or status. The last match of each wins, and the first table is the
+            // fallback. Open rows need nine cells: code, name, group (default N plus row number),
+            // practice group (default "-"), credits (comma read as dot), class, capacity, remaining
+            // (digits only, else 0) and schedule (falling back to the last cell).
             // A missing checkbox counts as disabled. For disabled or dimmed rows, lockReason comes
             // from the nearest title or aria-label within six ancestors, then from label props in
             // up to eight React fiber parents, else a generic lock text. Open rows with no seats
             // left get a full-class reason.
-            var result = await PortalWebView.CoreWebView2.ExecuteScriptAsync(scrapeScript);
+            var result = await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.ScrapeTableScript);
             // Deserializing to string unwraps the JSON literal that ExecuteScriptAsync returns. A
             // JSON null becomes "{}".
             var json = System.Text.Json.JsonSerializer.Deserialize<string>(result) ?? "{}";
@@ -1385,28 +1177,13 @@ public partial class MainWindow : Window
             {
                 // Clicks the "show all" pager button, then rescans up to 10 times, 250 ms apart.
                 // If no rescan exceeds 50 rows, the first 50 are kept.
-                var expandRaw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(@"(() => {
-  const norm = s => String(s || '').trim().toLowerCase();
-  // Find the pagination container near ""Số dòng:"" so we never click unrelated ""Tất cả"" elements
-  const labels = Array.from(document.querySelectorAll('span, div, p')).filter(el => norm(el.innerText || el.textContent).includes('số dòng')).filter((el, _, all) => !all.some(o => o !== el && el.contains(o)));
-  const scope = labels.length > 0 ? (labels[0].parentElement?.parentElement || document) : document;
-  const btns = Array.from(scope.querySelectorAll('button, [role=""button""]'));
-  const allBtn = btns.find(b => norm(b.innerText || b.textContent) === 'tất cả');
-  if (!allBtn) return 'NO_BTN';
-  const bg = window.getComputedStyle(allBtn).backgroundColor || '';
-  const isActive = allBtn.getAttribute('data-variant') === 'filled'
-    || allBtn.getAttribute('data-active') === 'true'
-    || /rgb\(\s*(34|28|37|51|59)/.test(bg); // blue active pill
-  if (isActive) return 'ALREADY_ALL';
-  allBtn.click();
-  return 'CLICKED_ALL';
-})();");
+                var expandRaw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.ClickShowAllRowsScript);
                 if (SafeReadJsString(expandRaw) == "CLICKED_ALL")
                 {
                     for (var wait = 0; wait < 10; wait++)
                     {
                         await Task.Delay(250);
-                        var allJson = System.Text.Json.JsonSerializer.Deserialize<string>(await PortalWebView.CoreWebView2.ExecuteScriptAsync(scrapeScript)) ?? "{}";
+                        var allJson = System.Text.Json.JsonSerializer.Deserialize<string>(await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.ScrapeTableScript)) ?? "{}";
                         using var docAll = System.Text.Json.JsonDocument.Parse(allJson);
                         if (docAll.RootElement.TryGetProperty("courses", out var cAll) && cAll.ValueKind == System.Text.Json.JsonValueKind.Array)
                         {
