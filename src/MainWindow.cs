@@ -142,7 +142,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         // The debug log is wiped on every launch, so it only holds entries from the current run.
         DebugLogService.Clear();
-        DebugLogService.Log("INIT", "App started v6.3", null);
+        DebugLogService.Log("INIT", "App started v6.3");
 
         // Tải các môn muốn học đã lưu trước đó
         foreach (var w in DraftStorageService.LoadSlot("WANTED_SUBJECTS")) _wantedSubjects.Add(w);
@@ -1649,8 +1649,6 @@ public partial class MainWindow : Window
         if (!string.IsNullOrWhiteSpace(subjectCodeForWant))
         {
             var alreadyWanted = _wantedSubjects.Contains(subjectCodeForWant);
-            // The code is copied into a local captured by the click handler.
-            var codeRef = subjectCodeForWant;
             var btnWant = new Button
             {
                 Content = alreadyWanted ? "★ Muốn học" : "+ Muốn học",
@@ -1663,8 +1661,8 @@ public partial class MainWindow : Window
             // the new label and style.
             btnWant.Click += (_, _) =>
             {
-                if (_wantedSubjects.Contains(codeRef)) _wantedSubjects.Remove(codeRef);
-                else _wantedSubjects.Add(codeRef);
+                if (_wantedSubjects.Contains(subjectCodeForWant)) _wantedSubjects.Remove(subjectCodeForWant);
+                else _wantedSubjects.Add(subjectCodeForWant);
                 DraftStorageService.SaveSlot("WANTED_SUBJECTS", _wantedSubjects);
                 RenderHub();
             };
@@ -2025,9 +2023,8 @@ public partial class MainWindow : Window
                 }
             }
 
-            var rawEvents = dayEvents.Values.ToList();
             // Sắp xếp để tính Lane Layout tránh đè nhau
-            var sortedEvents = rawEvents.OrderBy(x => x.Session.StartMinutes).ToList();
+            var sortedEvents = dayEvents.Values.OrderBy(x => x.Session.StartMinutes).ToList();
 
             // Each card counts itself plus every overlapping card as lanes, and takes as its slot
             // the number of overlapping cards sorted before it. Example: A and B at 07:00–09:30
@@ -2108,20 +2105,18 @@ public partial class MainWindow : Window
                 }
 
                 eventCard.Child = stack;
-                var courseRef = ev.Course;
                 // Clicking the card deselects its section through ToggleCourse, which re-renders.
-                eventCard.MouseLeftButtonUp += (_, _) => ToggleCourse(courseRef);
+                eventCard.MouseLeftButtonUp += (_, _) => ToggleCourse(ev.Course);
 
-                int lo = localOverlap, ls = localSlot;
                 // Width is set on SizeChanged because ActualWidth is not known while building.
                 // Example: a 208 px column with two lanes gives (208 − 8) / 2 = 100 px, so lane 1
                 // starts at 4 + 100 = 104.
                 dayCanvas.SizeChanged += (_, _) =>
                 {
                     if (dayCanvas.ActualWidth <= 0) return;
-                    double rWidth = Math.Max(44, (dayCanvas.ActualWidth - 8) / lo);
+                    double rWidth = Math.Max(44, (dayCanvas.ActualWidth - 8) / localOverlap);
                     eventCard.Width = rWidth - 2;
-                    Canvas.SetLeft(eventCard, 4 + (ls * rWidth));
+                    Canvas.SetLeft(eventCard, 4 + (localSlot * rWidth));
                 };
 
                 // Left is 4 until the first SizeChanged places the card in its lane.
@@ -2168,8 +2163,7 @@ public partial class MainWindow : Window
                 ToolTip = "Click để bỏ chọn"
             };
             chip.Child = new TextBlock { Text = $"{c.ShortName} ({c.Group}) · {c.Credits} TC   ×", FontSize = 13, Foreground = BrushFromHex("#FFFFFF") };
-            var courseRef = c;
-            chip.MouseLeftButtonUp += (_, _) => ToggleCourse(courseRef);
+            chip.MouseLeftButtonUp += (_, _) => ToggleCourse(c);
             SelectedChipsPanel.Children.Add(chip);
         }
     }
@@ -2195,10 +2189,9 @@ public partial class MainWindow : Window
                 ToolTip = "Click để xóa khỏi Môn muốn học"
             };
             chip.Child = new TextBlock { Text = w + "  ×", FontSize = 11.5, Foreground = BrushFromHex("#E5E5E5") };
-            var wRef = w;
             chip.MouseLeftButtonUp += (_, _) =>
             {
-                _wantedSubjects.Remove(wRef);
+                _wantedSubjects.Remove(w);
                 DraftStorageService.SaveSlot("WANTED_SUBJECTS", _wantedSubjects);
                 RenderHub();
             };
