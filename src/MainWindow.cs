@@ -721,8 +721,8 @@ public partial class MainWindow : Window
         // Without a WebView the session counts as unusable, so callers stop.
         if (PortalWebView.CoreWebView2 == null) return false;
         // The stopwatch only times the check for the debug log.
-        var session = new System.Diagnostics.Stopwatch();
-        session.Start();
+        var stopwatch = new System.Diagnostics.Stopwatch();
+        stopwatch.Start();
 
         // Returns SESSION_EXPIRED when the page shows an expired or re-login message or the URL
         // leaves the registration path. Otherwise it clicks the first button whose trimmed
@@ -731,7 +731,7 @@ public partial class MainWindow : Window
         var raw = await PortalWebView.CoreWebView2.ExecuteScriptAsync(WebViewBridge.DismissPopupsAndCheckSessionScript);
 
         var status = SafeReadJsString(raw);
-        DebugLogService.Log("SESSION", $"Check={status}", session.ElapsedMilliseconds);
+        DebugLogService.Log("SESSION", $"Check={status}", stopwatch.ElapsedMilliseconds);
         // On an expired session the status bar warns and the portal view opens for re-login.
         // Drafts and wanted subjects are left untouched.
         if (status == "SESSION_EXPIRED")
@@ -792,17 +792,17 @@ public partial class MainWindow : Window
             return;
         }
 
-        string logicCode = (CboPortalSource.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";
+        string keyword = (CboPortalSource.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "";
         string displayLabel = (CboPortalSource.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
 
         // The placeholder item has an empty Tag and does nothing.
-        if (string.IsNullOrWhiteSpace(logicCode)) return;
+        if (string.IsNullOrWhiteSpace(keyword)) return;
 
         TxtStatus.Text = $"Đang chuyển sang '{displayLabel}' trên cổng PRIVAVEL...";
 
         try
         {
-            var selected = await TrySelectPortalFilterOnceAsync(logicCode);
+            var selected = await TrySelectPortalFilterOnceAsync(keyword);
             // The session check has already shown its message and opened the portal.
             if (selected == "SESSION_EXPIRED") return;
 
@@ -812,7 +812,7 @@ public partial class MainWindow : Window
                 // One reload, a 2.5 s wait, then a single retry.
                 PortalWebView.CoreWebView2.Reload();
                 await Task.Delay(2500);
-                selected = await TrySelectPortalFilterOnceAsync(logicCode);
+                selected = await TrySelectPortalFilterOnceAsync(keyword);
             }
 
             if (selected != "OK")
@@ -823,7 +823,7 @@ public partial class MainWindow : Window
 
             // This option needs a sub-choice on the portal, so the hub stops and asks the student
             // to finish there.
-            if (logicCode.StartsWith("loc theo "))
+            if (keyword.StartsWith("loc theo "))
             {
                 SwitchView("portal");
                 TxtStatus.Text = $"Đã chuyển sang '{displayLabel}' trên cổng PRIVAVEL. Hãy chọn mục con rồi bấm QUÉT BẢNG.";
@@ -873,8 +873,8 @@ public partial class MainWindow : Window
         TxtStatus.Text = "Đang tải danh sách toàn bộ môn học từ cổng PRIVAVEL...";
         try
         {
-            var p1 = await TrySelectPortalFilterOnceAsync("loc theo mon hoc");
-            if (p1 != "OK")
+            var selected = await TrySelectPortalFilterOnceAsync("loc theo mon hoc");
+            if (selected != "OK")
             {
                 TxtStatus.Text = "Chưa mở được 'Lọc theo môn học'. Hãy kiểm tra đăng nhập ở mục 01 · Cổng PRIVAVEL.";
                 return;
@@ -951,8 +951,8 @@ public partial class MainWindow : Window
 
         try
         {
-            var p1 = await TrySelectPortalFilterOnceAsync("loc theo mon hoc");
-            if (p1 != "OK")
+            var selected = await TrySelectPortalFilterOnceAsync("loc theo mon hoc");
+            if (selected != "OK")
             {
                 TxtStatus.Text = $"Đã thêm '{content}' vào Môn muốn học.";
                 return;
@@ -1045,21 +1045,21 @@ public partial class MainWindow : Window
                 var (displayName, keyword) = sources[i];
                 TxtStatus.Text = $"⚡ Quét sâu [{i+1}/{sources.Length}]: {displayName}...";
 
-                var p1 = await TrySelectPortalFilterOnceAsync(keyword);
+                var selected = await TrySelectPortalFilterOnceAsync(keyword);
                 // An expired session aborts the whole scan.
-                if (p1 == "SESSION_EXPIRED") return;
+                if (selected == "SESSION_EXPIRED") return;
                 
                 // Thử lại 1 lần sau khi F5 nếu mục đầu tiên chưa chọn được
-                if (p1 != "OK" && i == 0)
+                if (selected != "OK" && i == 0)
                 {
                     // Only the first source gets a reload-and-retry, after a 2 s wait. Later
                     // failures just skip that source.
                     PortalWebView.CoreWebView2.Reload();
                     await Task.Delay(2000);
-                    p1 = await TrySelectPortalFilterOnceAsync(keyword);
+                    selected = await TrySelectPortalFilterOnceAsync(keyword);
                 }
                 
-                if (p1 != "OK") continue;
+                if (selected != "OK") continue;
 
                 int foundRows = 0;
                 // Polls 14 times, 250 ms apart (3.5 s). renderUi is false so dropdowns and cards
@@ -2114,9 +2114,9 @@ public partial class MainWindow : Window
                 dayCanvas.SizeChanged += (_, _) =>
                 {
                     if (dayCanvas.ActualWidth <= 0) return;
-                    double rWidth = Math.Max(44, (dayCanvas.ActualWidth - 8) / localOverlap);
-                    eventCard.Width = rWidth - 2;
-                    Canvas.SetLeft(eventCard, 4 + (localSlot * rWidth));
+                    double laneWidth = Math.Max(44, (dayCanvas.ActualWidth - 8) / localOverlap);
+                    eventCard.Width = laneWidth - 2;
+                    Canvas.SetLeft(eventCard, 4 + (localSlot * laneWidth));
                 };
 
                 // Left is 4 until the first SizeChanged places the card in its lane.

@@ -10,8 +10,8 @@ public static class ScheduleParser
     private static readonly Regex SplitChunkRegex = new(@"(?=Thứ\s+[2-7]|Chủ\s*nhật|\bCN\s*,|\n)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex DayRegex = new(@"Thứ\s*([2-7])", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex SundayRegex = new(@"Chủ\s*nhật|\bCN\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex TimeRegex1 = new(@"từ\s*(\d{1,2}:\d{2})\s*đến\s*(\d{1,2}:\d{2})", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex TimeRegex2 = new(@"(\d{1,2}:\d{2})\s*[-–]\s*(\d{1,2}:\d{2})", RegexOptions.Compiled);
+    private static readonly Regex FromToTimeRegex = new(@"từ\s*(\d{1,2}:\d{2})\s*đến\s*(\d{1,2}:\d{2})", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex DashTimeRegex = new(@"(\d{1,2}:\d{2})\s*[-–]\s*(\d{1,2}:\d{2})", RegexOptions.Compiled);
     private static readonly Regex RoomRegex = new(@"Ph\.?\s*([^,\n]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex LecturerRegex = new(@"GV\.?\s*([^,\n]+?)(?=,|\d{1,2}/\d{1,2}/|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex DateRangeRegex = new(@"(\d{1,2}/\d{1,2}/\d{2,4})\s*(?:đến|-|–)\s*(\d{1,2}/\d{1,2}/\d{2,4})", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -58,9 +58,9 @@ public static class ScheduleParser
             else if (SundayRegex.IsMatch(chunk))
                 dayOfWeek = 8;
 
-            var timeMatch = TimeRegex1.Match(chunk);
+            var timeMatch = FromToTimeRegex.Match(chunk);
             if (!timeMatch.Success)
-                timeMatch = TimeRegex2.Match(chunk);
+                timeMatch = DashTimeRegex.Match(chunk);
 
             if (dayOfWeek.HasValue && timeMatch.Success)
             {
