@@ -646,7 +646,7 @@ public partial class MainWindow : Window
         var info = await RemoteUpdateService.CheckForUpdateAsync();
         if (info == null)
         {
-            TxtRemoteUpdateStatus.Text = "Bạn đang dùng bản mới nhất (v7.1.0).";
+            TxtRemoteUpdateStatus.Text = $"Bạn đang dùng bản mới nhất (v{RemoteUpdateService.CurrentVersion}).";
             return;
         }
 
