@@ -66,7 +66,7 @@ public sealed class CompactScheduleLine
     {
         get
         {
-            var parts = new System.Collections.Generic.List<string> { DayLabel + "  " + TimeRange };
+            var parts = new List<string> { DayLabel + "  " + TimeRange };
             if (!string.IsNullOrWhiteSpace(RoomSummary))  parts.Add("Phòng " + RoomSummary);
             if (!string.IsNullOrWhiteSpace(DateSummary))  parts.Add(DateSummary);
             return string.Join("   |   ", parts);
@@ -148,8 +148,6 @@ public sealed class ConflictInfo
     /// </summary>
     public bool HasConflict => RealConflicts.Count > 0;
 }
-
-// ── Phase 2 Models ───────────────────────────────────────────────────────
 
 public sealed class PeriodOption
 {
